@@ -531,22 +531,20 @@ public class PlatformQuickPlay : MonoBehaviour
                     Debug.Log(_commonConfig.bottomCostumes.Count);
                     _deltaAutoLoadCostumeTime = 0;
 
-                    // After the last costume the index wraps to zero, but costumes are only
-                    // reapplied on the next step, so the first costume is skipped for one
-                    // interval.
+                    // After the last costume the index wraps to zero.
                     if (_costumeIndex < _commonConfig.bottomCostumes.Count - 1)
                     {
                         _costumeIndex++;
-
-                        for (int i = 0; i < _players.Count; i++)
-                        {
-                            ApplyCostumes(_players[i].FallGuy, _costumeIndex);
-                        }
                     }
 
                     else
                     {
                         _costumeIndex = 0;
+                    }
+
+                    for (int i = 0; i < _players.Count; i++)
+                    {
+                        ApplyCostumes(_players[i].FallGuy, _costumeIndex);
                     }
 
                     
@@ -796,7 +794,7 @@ public class PlatformQuickPlay : MonoBehaviour
     private void SpawnPlayers(int numPlayers)
     {
         MultiplayerStartingPosition[] spawnPositions = FindObjectsOfType<MultiplayerStartingPosition>();
-        MPG.Utility.GDbg.assert((spawnPositions != null) && (spawnPositions.Length > 0), "[PlatformQuickPlay] Failed to find any MultiplayerStartingPositions");
+        MIVAREX.Utility.GDbg.assert((spawnPositions != null) && (spawnPositions.Length > 0), "[PlatformQuickPlay] Failed to find any MultiplayerStartingPositions");
 
         // Clamped to between one and the number of starting positions found; 60 requested with 20
         // positions spawns 20.
@@ -867,7 +865,7 @@ public class PlatformQuickPlay : MonoBehaviour
         // Moved these here because after spawning the Fall Guys, the action map for the player will be changed.
         // So have to re-enable my actions
         // **************************
-        MPG.Utility.Singleton<RewiredManager>.Instance.SetActiveMap(0, 0);
+        MIVAREX.Utility.Singleton<RewiredManager>.Instance.SetActiveMap(0, 0);
 
         if(_lastSeenCameraDirector != null)
         {
@@ -906,9 +904,8 @@ public class PlatformQuickPlay : MonoBehaviour
 
     public void ApplyRandomCostume(GameObject fallguy)
     {
-        // Range on integers excludes the upper bound, so the last costume index is never chosen
-        // here.
-        int randomIndex = UnityEngine.Random.Range(0, _commonConfig.bottomCostumes.Count - 1);
+        // Range on integers excludes the upper bound, so every costume index can be chosen.
+        int randomIndex = UnityEngine.Random.Range(0, _commonConfig.bottomCostumes.Count);
         ApplyCostumes(fallguy, randomIndex);
     }
 

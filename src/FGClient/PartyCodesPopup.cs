@@ -169,6 +169,7 @@ namespace FGClient
 
         private void SendCreateLobbyCommand()
         {
+            _lobbyService.CreateLobby().Subscribe(OnLobbyCreationComplete, OnLobbyCreationError);
         }
 
         private void OnLobbyCreationComplete(Result<LobbyDto> result)
