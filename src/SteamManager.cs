@@ -1,7 +1,4 @@
 using System;
-using EasyAntiCheat;
-using FG.Common;
-using FG.Common.PlatformServices;
 using FGClient.CatapultServices;
 using Steamworks;
 using UnityEngine;
