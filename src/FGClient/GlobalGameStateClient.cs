@@ -3,7 +3,6 @@ using CatapultAnalyticsClient.RewardAnalyticsData;
 using Events;
 using FG.Common;
 using FG.Common.ViewModels;
-using FGClient.CatapultServices;
 using MIVAREX.Utility;
 using UnityEngine;
 

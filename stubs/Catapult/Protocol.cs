@@ -10,11 +10,7 @@ namespace Catapult.Protocol
         public bool IsSuccess { get; set; }
         public ErrorDescription Error { get; set; }
 
-        public static Result Success() => new Result { IsSuccess = true };
-
         public static Result<T> Success<T>(T body) => new Result<T> { IsSuccess = true, Body = body };
-
-        public static Result Failure(string message, int? serverCode = null) => new Result { Error = ErrorDescription.Of(message, serverCode) };
 
         public static Result<T> Failure<T>(string message, int? serverCode = null) => new Result<T> { Error = ErrorDescription.Of(message, serverCode) };
     }

@@ -38,14 +38,6 @@ namespace UnityEngine
         public static void Defer(Action action) => deferred.Add(new KeyValuePair<int, Action>(Time.frameCount, action));
         public static Coroutine StartCoroutine(IEnumerator routine) => Begin(routine, null);
 
-        public static void RunFor(float seconds)
-        {
-            for (int frames = (int)Math.Ceiling(seconds / FrameTime - 1e-4); frames > 0; frames--)
-            {
-                RunFrame();
-            }
-        }
-
         public static void RunFrame()
         {
             Time.frameCount++;
@@ -71,7 +63,6 @@ namespace UnityEngine
             Each("Start");
             Each("Update");
             Resume(false);
-            Each("LateUpdate");
             List<KeyValuePair<int, Action>> due = deferred.FindAll(d => d.Key < Time.frameCount);
             deferred.RemoveAll(d => d.Key < Time.frameCount);
             due.ForEach(d => Safely(d.Value));
@@ -93,7 +84,6 @@ namespace UnityEngine
 
         public static void SetFocus(bool focus)
         {
-            Application.isFocused = focus;
             Live<MonoBehaviour>().FindAll(b => b.awoken).ForEach(b => Call(b, "OnApplicationFocus", focus));
             Raise(FocusChanged, focus);
         }
@@ -314,7 +304,7 @@ namespace UnityEngine
             }
             catch (Exception e)
             {
-                Debug.LogException(e is TargetInvocationException && e.InnerException != null ? e.InnerException : e);
+                Debug.LogError(e is TargetInvocationException && e.InnerException != null ? e.InnerException : e);
             }
         }
 
@@ -332,7 +322,6 @@ namespace UnityEngine
             return co;
         }
 
-        public static void StopCoroutine(Coroutine routine) => routines.FindAll(co => co == routine).ForEach(co => co.done = true);
         internal static void StopOwned(MonoBehaviour owner) => routines.FindAll(co => ReferenceEquals(co.owner, owner)).ForEach(co => co.done = true);
 
         // Runs a coroutine to its next wait. A yielded IEnumerator runs nested, its first step at once; the outer one goes on
@@ -343,7 +332,10 @@ namespace UnityEngine
             {
                 if (co.stack.Count == 0 || guard > 100000)
                 {
-                    Debug.Assert(guard <= 100000, "A coroutine ran 100000 steps without waiting; it was stopped.");
+                    if (guard > 100000)
+                    {
+                        Debug.LogError("A coroutine ran 100000 steps without waiting; it was stopped.");
+                    }
                     co.done = true;
                     co.waiters.FindAll(w => !w.done && w.awaited == co).ForEach(Step);
                     return;
@@ -359,7 +351,7 @@ namespace UnityEngine
                 co.stamp = Time.frameCount;
                 co.fixedStamp = fixedSteps;
                 co.awaited = top.Current as Coroutine;
-                co.until = top.Current is WaitForSecondsRealtime real ? Time.realNow + real.waitTime : top.Current is WaitForSeconds wait ? Time.now + wait.seconds : -1;
+                co.until = top.Current is WaitForSecondsRealtime real ? Time.realNow + real.waitTime : -1;
                 if (top.Current is IEnumerator inner)
                 {
                     co.stack.Push(inner);
@@ -384,7 +376,6 @@ namespace UnityEngine
                 bool later = co.stamp < Time.frameCount;
                 bool ready = co.kind is WaitForFixedUpdate ? afterPhysics && co.fixedStamp < fixedSteps
                     : co.kind is WaitForSecondsRealtime ? !afterPhysics && later && Time.realNow + 1e-6 >= co.until
-                    : co.kind is WaitForSeconds ? !afterPhysics && later && Time.now + 1e-6 >= co.until
                     : co.kind is Coroutine ? co.awaited.done
                     : !afterPhysics && later;
                 if (ready && !co.done)
@@ -414,16 +405,6 @@ namespace UnityEngine
 
         internal Coroutine()
         {
-        }
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            this.seconds = seconds;
         }
     }
 

@@ -4,12 +4,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Impulse }
+    public enum ForceMode { Force }
 
     public class Rigidbody : Component
     {
         internal Vector3 force;
-        internal Vector3 impulse;
         internal Vector3? move;
 
         public Vector3 velocity { get; set; }
@@ -21,11 +20,10 @@ namespace UnityEngine
         // Applied at the next physics step; the velocity is kept.
         public void MovePosition(Vector3 target) => move = target;
 
-        // Force: accumulated and applied over the next step (velocity += force / mass * dt); Impulse: velocity += impulse / mass.
+        // Force: accumulated and applied over the next step (velocity += force / mass * dt).
         public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
         {
-            force += mode == ForceMode.Force ? f : Vector3.zero;
-            impulse += mode == ForceMode.Impulse ? f : Vector3.zero;
+            force += f;
         }
     }
 
@@ -116,9 +114,9 @@ namespace UnityEngine
                 if (!body.isKinematic && !body.move.HasValue)
                 {
                     float mass = body.mass > 0f ? body.mass : 1f;
-                    body.velocity += body.impulse / mass + (body.force / mass + (body.useGravity ? gravity : Vector3.zero)) * step;
+                    body.velocity += (body.force / mass + (body.useGravity ? gravity : Vector3.zero)) * step;
                 }
-                body.force = body.impulse = Vector3.zero;
+                body.force = Vector3.zero;
                 body.position = body.move ?? (body.isKinematic ? from : Land(body, from, from + body.velocity * step, boxes));
                 body.move = null;
             }

@@ -19,7 +19,6 @@ namespace UnityEngine
         public static float deltaTime => inFixed ? fixedDeltaTime : frameDelta;
         public static float time => (float)(inFixed ? fixedNow : now);
         public static float unscaledDeltaTime { get; private set; }
-        public static float unscaledTime => (float)realNow;
         public static float realtimeSinceStartup => (float)realNow;
         public static float fixedTime => (float)fixedNow;
         public static float fixedDeltaTime { get; set; } = 0.02f;
@@ -59,13 +58,11 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> tapped = new HashSet<KeyCode>();
         internal static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float value) ? value : 0f;
 
         internal static void Set(KeyCode key, bool hold)
@@ -76,12 +73,11 @@ namespace UnityEngine
             }
             else if (!hold && held.Remove(key))
             {
-                up.Add(key);
                 tapped.Remove(key);
             }
         }
 
-        // Down and held for the next frame only; up the frame after.
+        // Down and held for the next frame only.
         internal static void Press(KeyCode key)
         {
             down.Add(key);
@@ -94,11 +90,9 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             down.Clear();
-            up.Clear();
             foreach (KeyCode key in tapped)
             {
                 held.Remove(key);
-                up.Add(key);
             }
             tapped.Clear();
         }
@@ -107,7 +101,6 @@ namespace UnityEngine
         {
             EndFrame();
             held.Clear();
-            up.Clear();
             axes.Clear();
         }
     }
@@ -121,15 +114,6 @@ namespace UnityEngine
         public static void Log(object message) => Write(message?.ToString() ?? "Null");
         public static void LogWarning(object message) => Write("Warning: " + (message ?? "Null"));
         public static void LogError(object message) => Write("Error: " + (message ?? "Null"));
-        public static void LogException(Exception exception) => LogError(exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(CultureInfo.InvariantCulture, format, args));
-        public static void Assert(bool condition, object message = null)
-        {
-            if (!condition)
-            {
-                LogError(message ?? "Assertion failed");
-            }
-        }
 
         private static void Write(string line)
         {
@@ -157,14 +141,11 @@ namespace UnityEngine
     {
         private static string data;
 
-        public static bool isPlaying => true;
-        public static bool isFocused { get; internal set; } = true;
         public static string dataPath { get => data ?? Path.Combine(Directory.GetCurrentDirectory(), "Data"); set => data = value; }
 
         internal static void Reset()
         {
             data = null;
-            isFocused = true;
         }
     }
 

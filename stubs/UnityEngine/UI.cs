@@ -37,8 +37,6 @@ namespace UnityEngine.UI
             private readonly List<KeyValuePair<Object, string>> persistent = new List<KeyValuePair<Object, string>>();
 
             public void AddListener(Action<string> call) => listeners.Add(call);
-            public void RemoveListener(Action<string> call) => listeners.Remove(call);
-            public void RemoveAllListeners() => listeners.Clear();
             public void AddPersistentListener(Object target, string methodName) => persistent.Add(new KeyValuePair<Object, string>(target, methodName));
 
             public void Invoke(string value)

@@ -171,11 +171,8 @@ namespace Mediatonic.Automation.FG.Utility
     {
         private FallGuysCharacterControllerInput _input;
 
-        public int PlayerIndex { get; private set; }
-
         public void Init(int playerIndex)
         {
-            PlayerIndex = playerIndex;
             _input = GetComponent<FallGuysCharacterControllerInput>();
         }
 

@@ -19,11 +19,8 @@ namespace FG.Common
 
     public class RewiredManager : MonoBehaviour
     {
-        private readonly Dictionary<int, int> _activeMaps = new Dictionary<int, int>();
-
         public void SetActiveMap(int playerId, int mapId)
         {
-            _activeMaps[playerId] = mapId;
             Debug.Log($"[RewiredManager] Player {playerId} uses map {mapId}");
         }
     }

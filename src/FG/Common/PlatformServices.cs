@@ -51,11 +51,6 @@ namespace FG.Common.PlatformServices
             Message = message;
             Localise = localise;
         }
-
-        public override string ToString()
-        {
-            return Message;
-        }
     }
 }
 
