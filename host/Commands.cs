@@ -7,7 +7,7 @@ using TMPro;
 using UnityEngine;
 
 /// <summary>
-/// The typed commands: click, type, key, hold, wait, focus, screen and quit.
+/// The typed commands: click, type, key, hold, axis, wait, focus, screen and quit.
 /// </summary>
 public static class Commands
 {
@@ -38,6 +38,10 @@ public static class Commands
                 Wait(Seconds(words[2]));
                 EngineLoop.SetKey(key, false);
                 break;
+            case "axis":
+                Axis(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                EngineLoop.RunFrame();
+                break;
             case "wait":
                 Wait(Seconds(words[1]));
                 break;
@@ -65,6 +69,21 @@ public static class Commands
     private static float Seconds(string text)
     {
         return float.Parse(text, CultureInfo.InvariantCulture);
+    }
+
+    // "axis NAME VALUE": a number names a Rewired player 0 action, anything else a Unity input axis ("Mouse X").
+    private static void Axis(string[] words)
+    {
+        string name = string.Join(" ", words, 1, words.Length - 2);
+        float value = float.Parse(words[words.Length - 1], CultureInfo.InvariantCulture);
+        if (int.TryParse(name, out int action))
+        {
+            Rewired.ReInput.players.GetPlayer(0).SetAxis(action, value);
+        }
+        else
+        {
+            EngineLoop.SetAxis(name, value);
+        }
     }
 
     private static void Wait(float seconds)
@@ -125,6 +144,10 @@ public static class Commands
                 if (text != null)
                 {
                     output.WriteLine($"  text: \"{text}\"");
+                }
+                if (component is FG.Common.FallguyCustomisationHandler costume)
+                {
+                    output.WriteLine($"  costume: top {costume.Top}, bottom {costume.Bottom}, colour {costume.Colour}");
                 }
                 if (component is Rennelor.Tools.MVVM.ViewModel)
                 {

@@ -65,8 +65,11 @@ public class QuickPlayTests
         Assert.Equal(Object.FindObjectsOfType<MultiplayerStartingPosition>().Select(s => s.transform.position).OrderBy(p => p.z).ThenBy(p => p.x),
             players.Select(p => p.transform.position));
         Assert.All(players, p => Assert.Equal("Astronaut_Bottom", Costume(p.gameObject)));
-        Assert.Single(players, p => p.IsControlledLocally);
+        Transform player0 = Assert.Single(players, p => p.IsControlledLocally).transform;
         Assert.Equal("CloseShotCamera", Camera.main.name);
+        Vector3 spawn = player0.position;
+        Harness.Type("axis 1 -1", "wait 1", "axis 1 0");
+        Assert.True(Vector3.Distance(spawn + new Vector3(0, 0, -5.1f), player0.position) < 0.1f);
 
         Harness.Type("key Escape");
         Assert.True(GameObject.Find("PauseMenu") != null && Cursor.visible);
@@ -91,6 +94,11 @@ public class QuickPlayTests
 
         Harness.Type("hold UpArrow 1");
         Assert.InRange(flyCam.transform.position.z - start.z, 9.5f, 10.5f);
+
+        Harness.Type("axis Mouse X 90", "wait 1", "axis Mouse X 0", "axis 6 -30", "wait 1", "axis 6 0");
+        Assert.Equal(new Vector3(30.5f, 91.5f, 0), flyCam.transform.eulerAngles);
+        Harness.Type("key Escape", "axis 5 90", "wait 1");
+        Assert.Equal(new Vector3(30.5f, 91.5f, 0), flyCam.transform.eulerAngles);
     }
 
     [Fact]
@@ -116,13 +124,10 @@ public class QuickPlayTests
     public void CostumesCycleInGameAndWrapToTheFirst()
     {
         Harness.Start("QuickTestPlay");
-        Harness.Type("type CostumeTimeInput 0.01", "click OnIncrementCostume 2", "click OnPressedGo", "wait 0.1");
-        GameObject player = Players[0].gameObject;
+        Harness.Type("type CostumeTimeInput 0.01", "click OnIncrementNumPlayers 1", "click OnIncrementCostume 2", "click OnPressedGo", "wait 0.1");
 
-        Harness.Type("wait 0.6");
-        Assert.Equal("Pirate_Bottom", Costume(player));
-        Harness.Type("wait 0.6");
-        Assert.Equal("Default_Bottom", Costume(player));
+        string[] costumes = Harness.Type("wait 0.6", "screen", "wait 0.6", "screen").Split('\n').Where(line => line.Contains("costume:")).ToArray();
+        Assert.Equal(new[] { "Pirate", "Pirate", "Default", "Default" }.Select(c => $"  costume: top {c}_Top, bottom {c}_Bottom, colour Pink"), costumes);
     }
 
     [Fact]
@@ -177,8 +182,19 @@ public class QuickPlayTests
         FallGuysCharacterController[] players = Players;
         Vector3[] starts = players.Select(p => p.transform.position).ToArray();
 
-        Harness.Type("wait 4.5");
+        // Until the first direction, at 4 s, only a jump lifts a player and only a dive moves one.
+        float highest = 0;
+        for (int frame = 0; frame < 230; frame++)
+        {
+            Harness.Type("wait 0");
+            highest = Mathf.Max(highest, players.Max(p => p.transform.position.y));
+        }
+        Vector3[] still = players.Select(p => p.transform.position).ToArray();
+        Assert.InRange(highest, 1.5f, 2f);
+        Assert.Contains(players.Select((p, i) => Vector3.Distance(still[i], starts[i])), moved => moved > 4.4f && moved < 4.6f);
+
+        Harness.Type("wait 1");
         Assert.All(players, p => Assert.True(p.IsControlledLocally && p.GetComponent<LocalAutomatedClient>() != null));
-        Assert.All(players.Select((p, i) => Vector3.Distance(p.transform.position, starts[i])), moved => Assert.True(moved > 0.1f));
+        Assert.All(players.Select((p, i) => Vector3.Distance(p.transform.position, still[i])), moved => Assert.True(moved > 0.1f));
     }
 }
