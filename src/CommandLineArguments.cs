@@ -19,11 +19,10 @@ public static class CommandLineArguments
 			var arg = args[i];
 			
 			// Drag and drop launch uses: +connect_lobby <lobby Id>
-			if (arg.Contains("+connect_lobby"))
+			// The argument after the flag is parsed as an unsigned 64-bit lobby id; a missing or
+			// non-numeric id leaves ConnectLobby at its default.
+			if (arg.Contains("+connect_lobby") && i + 1 < args.Length && ulong.TryParse(args[i + 1], out ulong lobbyId))
 			{
-				// The argument after the flag is parsed as an unsigned 64-bit lobby id. Convert
-				// throws if it is not numeric.
-				ulong lobbyId = Convert.ToUInt64(args[i + 1]);
 				Debug.Log("Game started from Steam invite to lobby: " + lobbyId);
 				LaunchOptions.ConnectLobby = lobbyId;
 			}

@@ -26,6 +26,7 @@ using UnityEngine;
 public abstract class NativeStoreBase : INativeStore, IService
 {
     private EventSystem.Handle _handle;
+    private IDisposable _focusSubscription;
 
     public bool ShouldRestorePurchases { get; set; }
 
@@ -34,13 +35,14 @@ public abstract class NativeStoreBase : INativeStore, IService
     public virtual void Initialize()
     {
         _handle = Broadcaster.Instance.Register<InitializeCatapultServicesEvent> (OnInitializeCatapultServices);
-        MainThreadDispatcher.OnApplicationFocusAsObservable()
+        _focusSubscription = MainThreadDispatcher.OnApplicationFocusAsObservable()
                             .Subscribe(OnApplicationFocusChanged);
     }
 
     public virtual void Shutdown()
     {
         Broadcaster.Instance.Deregister(_handle);
+        _focusSubscription?.Dispose();
     }
 
     protected virtual void OnInitializeCatapultServices(InitializeCatapultServicesEvent evt)

@@ -146,7 +146,7 @@ public class PerformanceData : ScriptableObject
 
             if (_stats._highestFPS < _stats._currentFPS)
                 _stats._highestFPS = _stats._currentFPS;
-            else if (_stats._lowestFPS > _stats._currentFPS)
+            if (_stats._lowestFPS > _stats._currentFPS)
                 _stats._lowestFPS = _stats._currentFPS;
 
             // Any overshoot past _delayTime is discarded, so each interval lasts slightly longer

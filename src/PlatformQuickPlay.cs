@@ -383,6 +383,8 @@ public class PlatformQuickPlay : MonoBehaviour
         StartLevel(_sceneIndex, _numPlayers);
         _isQPUIActive = false;
         _QuickPlayUI.SetActive(_isQPUIActive);
+        Cursor.visible = _isQPUIActive;
+        Cursor.lockState = CursorLockMode.Locked;
     }
 
 
@@ -707,7 +709,8 @@ public class PlatformQuickPlay : MonoBehaviour
     }
     public void OnSaveCamData()
     {
-        LevelData currLd = Levels[_sceneIndex];
+        // During the auto test the level loaded is the one before _autoLoadLevelIndex.
+        LevelData currLd = _isAutoTesting ? Levels[_autoLoadLevelIndex - 1] : Levels[_sceneIndex];
         // Saves from the main camera if there is one, otherwise from the fly camera.
         Camera activeCam = Camera.main != null ? Camera.main : _flyCam;
         _cams.SaveCurrentCamData(activeCam.transform.position, activeCam.transform.rotation, currLd._sceneName);
@@ -731,6 +734,7 @@ public class PlatformQuickPlay : MonoBehaviour
         else
         {
             _isInGame = true;
+            _perfDataObj.ResetPerformanceVars();
 
             SpawnPlayers(_numPlayers);
 

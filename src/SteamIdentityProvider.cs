@@ -52,24 +52,35 @@ public class SteamIdentityProvider : IIdentityProvider
                 return Observable.Return(_cachedCredential);
             }
             
-            // Drops any earlier callback so only one handler fills the cache.
-            _handleGetAuthSessionTicketResponse?.Dispose();
+            HAuthTicket authTicket = HAuthTicket.Invalid;
             
             // The callback is registered only on subscription, while the ticket is requested right
-            // away, so a response arriving before subscription is not observed.
+            // away, so a response arriving before subscription is not observed. Each subscription
+            // has its own callback, unregistered when it ends; responses to other tickets are skipped.
             var credentialObservable = Observable.Create<LoginCredential>(observer =>
             {
                 _handleGetAuthSessionTicketResponse = Callback<GetAuthSessionTicketResponse_t>.Create(r =>
                 {
+                    if (r.m_hAuthTicket != authTicket)
+                    {
+                        return;
+                    }
+
+                    if (r.m_eResult != EResult.k_EResultOK)
+                    {
+                        observer.OnError(new System.Exception("GetAuthSessionTicket failed: " + r.m_eResult));
+                        return;
+                    }
+
                     _cachedCredential = HandleAuthTokenReceived(r);
                     observer.OnNext(_cachedCredential);
                     observer.OnCompleted();
                 });
 
-                return Disposable.Empty;
+                return _handleGetAuthSessionTicketResponse;
             });
 
-            HAuthTicket authTicket = SteamUser.GetAuthSessionTicket(_authTicketBuffer, _authTicketBuffer.Length,
+            authTicket = SteamUser.GetAuthSessionTicket(_authTicketBuffer, _authTicketBuffer.Length,
                 out _authTicketLength);
 
             // The reported length may exceed the buffer; the request is repeated with a buffer of

@@ -11,7 +11,7 @@ public class SteamNativeStore : NativeStoreBase
 {
     private IStoreTransactionProcessor _iapTransactionProcessor;
     /// <summary>
-    /// This callback is never disposed in Shutdown here.
+    /// Created in Initialize and disposed in Shutdown.
     /// </summary>
     private Callback<GameOverlayActivated_t>  _gameOverlayActivatedCallback;
     private Events.EventSystem.Handle? _loginSuccessfulHandle;
@@ -31,6 +31,7 @@ public class SteamNativeStore : NativeStoreBase
     public override void Shutdown()
     {
         base.Shutdown();
+        _gameOverlayActivatedCallback?.Dispose();
         
         Broadcaster.Instance.Deregister(_loginSuccessfulHandle);
     }

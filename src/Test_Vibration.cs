@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// Drives motor 0 of player 0 at the inspector intensity every frame, for as long as this component
-/// is enabled.
+/// is enabled, and stops it when disabled.
 /// </summary>
 public class Test_Vibration : MonoBehaviour
 {
@@ -33,5 +33,10 @@ public class Test_Vibration : MonoBehaviour
         // Set again every frame, so changes to intensity in the inspector take effect straight
         // away.
         _playerInput.SetVibration(0, intensity);
+    }
+
+    private void OnDisable()
+    {
+        _playerInput.SetVibration(0, 0);
     }
 }

@@ -159,7 +159,10 @@ public class QuickPlayTests
     public void AutoTestVisitsEverySavedSpotWritesRowsAndSavesTheSession()
     {
         Harness.Start("QuickTestPlay");
-        Harness.Type("click OnIncrementNumPlayers 1", "click OnPressedAutoLoadLevels", "wait 32");
+        EngineLoop.FrameTime = 1f / 30;
+        Harness.Type("click OnIncrementNumPlayers 1", "click OnPressedAutoLoadLevels", "wait 0.1");
+        EngineLoop.FrameTime = 1f / 60;
+        Harness.Type("wait 32");
 
         string[] order = { "Loading level: Hills", "Moving camera to (0.00, 12.00, -20.00)", "Frame: Loading level 1. Lake", "Frame: Loading level 2. Blocks", "PLS Every level tested." };
         Assert.Equal(order, Harness.Logs.Where(line => order.Any(line.StartsWith)).Select(line => order.First(line.StartsWith)));
@@ -172,6 +175,8 @@ public class QuickPlayTests
         PerformanceData.SessionData session = Assert.Single(Scenes.Performance._infoDump);
         Assert.Equal(new[] { "Level_Hills", "Level_Lake", "Level_Blocks" }, session.data.Select(l => l.GetLevelName()));
         Assert.Equal(new[] { 1, 0, 0 }, session.data.Select(l => l.data.Count));
+        Assert.InRange(session.data[0].data[0]._lowestFPS, 29.9f, 30.1f);
+        Assert.InRange(session.data[0].data[0]._highestFPS, 59.9f, 60.1f);
     }
 
     [Fact]

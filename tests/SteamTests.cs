@@ -41,6 +41,8 @@ public class SteamTests
         Assert.Contains("Game started from Steam invite to lobby: 42", invited);
         Assert.Contains("[SteamManager] Connect lobby: 42", invited);
         Assert.Contains("[SteamManager] Connect lobby: 0", RunHost(""));
+        Assert.Contains("[SteamManager] Connect lobby: 0", RunHost("+connect_lobby"));
+        Assert.Contains("[SteamManager] Connect lobby: 0", RunHost("+connect_lobby abc"));
     }
 
     [Fact]
@@ -63,6 +65,12 @@ public class SteamTests
         Harness.Type("wait 0.02");
         Assert.Equal("SteamSignIn", credential.CredentialTypeId);
         Assert.Matches("^" + Convert.ToHexString(BitConverter.GetBytes(SteamStandIn.UserId)) + "[0-9A-F]{8}$", credential.Value);
+
+        SteamStandIn.TicketFails = true;
+        Exception failure = null;
+        Steam.IdentityProvider.CreateCredentialProvider().GetCredential().Subscribe(_ => { }, e => failure = e);
+        Harness.Type("wait 0.02");
+        Assert.NotNull(failure);
     }
 
     [Fact]

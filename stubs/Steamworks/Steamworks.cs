@@ -8,7 +8,8 @@ namespace Steamworks
 {
     public enum EResult
     {
-        k_EResultOK = 1
+        k_EResultOK = 1,
+        k_EResultFail = 2
     }
 
     public enum EOverlayToStoreFlag
@@ -159,7 +160,7 @@ namespace Steamworks
             BinaryPrimitives.WriteUInt64LittleEndian(new Span<byte>(pTicket, 0, 8), SteamStandIn.UserId);
             BinaryPrimitives.WriteUInt32LittleEndian(new Span<byte>(pTicket, 8, 4), counter);
             var handle = new HAuthTicket(counter);
-            SteamStandIn.Post(new GetAuthSessionTicketResponse_t { m_hAuthTicket = handle, m_eResult = EResult.k_EResultOK });
+            SteamStandIn.Post(new GetAuthSessionTicketResponse_t { m_hAuthTicket = handle, m_eResult = SteamStandIn.TicketFails ? EResult.k_EResultFail : EResult.k_EResultOK });
             return handle;
         }
     }
@@ -208,6 +209,7 @@ namespace Steamworks
         public static bool BigPictureMode = false;
         public static uint AppId = 1097150;
         public static bool StoreStatsFails = false;
+        public static bool TicketFails = false;
 
         internal const int TicketLength = 12;
         internal static readonly List<Action> Queue = new List<Action>();
@@ -230,7 +232,7 @@ namespace Steamworks
             OverlayEnabled = true;
             BigPictureMode = false;
             AppId = 1097150;
-            StoreStatsFails = false;
+            StoreStatsFails = TicketFails = false;
             Queue.Clear();
             LiveCallbacks.Clear();
             Initialized = StatsRequested = OverlayOpen = authorizeNext = false;
