@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Catapult;
 using Catapult.Modules.Items.Protocol.Dtos;
 using Catapult.Modules.Store.Protocol;
@@ -99,7 +98,7 @@ public abstract class NativeStoreBase : INativeStore, IService
 
         // Reports the failure even when e is null; the log lines above handle the null case
         // separately.
-        BacktraceManager.BacktraceInstance?.SendForFailedRequest("RestorePurchases", e, (List<string>) null, (Dictionary<string, string>) null);
+        BacktraceManager.BacktraceInstance?.SendForFailedRequest("RestorePurchases", e, null, null);
     }
 
     private bool HasCatapultConnection

@@ -627,7 +627,7 @@ public class PlatformQuickPlay : MonoBehaviour
                         // size grows with frame rate times test duration; the scene name again
                         // uses _autoLoadLevelIndex - 1 to mean the level currently loaded.
                         string[] rows = {
-                            (string)Levels[_autoLoadLevelIndex - 1]._sceneName,
+                            Levels[_autoLoadLevelIndex - 1]._sceneName,
                             _perfDataObj._stats._currentFPS.ToString(),
                             _numPlayers.ToString(),
                             _costumeIndex.ToString(),

@@ -82,7 +82,7 @@ public class SteamNativeStore : NativeStoreBase
                 .AsUnitObservable();
         }
         
-        return Observable.Throw<Unit>(new Exception($"RemoteService is not type of {typeof(ISteamStoreRemoteService)}"));;
+        return Observable.Throw<Unit>(new Exception($"RemoteService is not type of {typeof(ISteamStoreRemoteService)}"));
     }
 
     private void OnGameOverlayActivated(GameOverlayActivated_t response)

@@ -362,7 +362,7 @@ namespace FGClient
                         break;
 
                     case 906000006: // LobbyClosed
-                        errorString = "party_code_error_msg_party_closed";; 
+                        errorString = "party_code_error_msg_party_closed";
                         break;
 
                     case 906000007: // InvalidContentSelection
@@ -372,18 +372,18 @@ namespace FGClient
                         break;
 
                     case 906000014: // ContentMismatch
-                        errorString = "party_code_error_msg_content_mismatch";;
+                        errorString = "party_code_error_msg_content_mismatch";
                         break;
 
                     case 906000018: // CrossPlayParticipantCountExceeded
-                        errorString = "party_code_error_msg_parties_disabled";;
+                        errorString = "party_code_error_msg_parties_disabled";
                         break;
 
                     case 906000020: // OfflinePlayerJoining
                         break;
 
                     default:
-                        errorString = "party_code_invalid_message";;
+                        errorString = "party_code_invalid_message";
                         break;
                 }
 
