@@ -105,8 +105,8 @@ public abstract class NativeStoreBase : INativeStore, IService
     {
         get
         {
-            CatapultGatewayConnection catapultGatewayMessageSender = CatapultGatewayConnection.Instance;
-            return catapultGatewayMessageSender != null && catapultGatewayMessageSender.CurrentState == CatapultGatewayConnection.State.Connected;
+            CatapultGatewayConnection catapultGatewayConnection = CatapultGatewayConnection.Instance;
+            return catapultGatewayConnection != null && catapultGatewayConnection.CurrentState == CatapultGatewayConnection.State.Connected;
         }
     }
 

@@ -463,7 +463,7 @@ public class PlatformQuickPlay : MonoBehaviour
 
             if(UnityEngine.Input.GetKeyDown(KeyCode.Escape))
             {
-                TogglePauseMeunAndCursor();
+                TogglePauseMenuAndCursor();
             }
 
             if (_freeCam && !_isQPUIActive)
@@ -698,7 +698,7 @@ public class PlatformQuickPlay : MonoBehaviour
         _randCostumesText.text = _randCostumes ? "X" : "";
         _automateFallGuysText.text = _automateFallGuys ? "X" : "";
     }
-    private void TogglePauseMeunAndCursor()
+    private void TogglePauseMenuAndCursor()
     {
         _isQPUIActive = !_isQPUIActive;
         _QuickPlayUI.SetActive(_isQPUIActive);

@@ -39,13 +39,13 @@ public class SteamIapTransactionProcessor : IStoreTransactionProcessor
         {
             _onSteamOverlayActivated?.Invoke(overlayActivated);
             
-            // A nonzero m_bActive means the overlay opened, so despite the name this is true on
-            // open and false on close.
-            bool reportedWindowClosed = overlayActivated.m_bActive != 0;
+            // A nonzero m_bActive means the overlay opened, so this is true on open and false on
+            // close.
+            bool overlayActive = overlayActivated.m_bActive != 0;
             
             // Only when a purchase is being waited on (_onSteamAuthorization set) does closing the
             // overlay in Big Picture produce a synthetic refusal.
-            if (SteamUtils.IsSteamInBigPictureMode() && !reportedWindowClosed && _onSteamAuthorization != null)
+            if (SteamUtils.IsSteamInBigPictureMode() && !overlayActive && _onSteamAuthorization != null)
             {
                 // We don't get a result if the user closes the steam store while the overlay is in Big Picture 
                 // Let's inject a cancellation response in this case..

@@ -274,14 +274,13 @@ public class Test_SpringJoint : MonoBehaviour
     }
     /// <summary>
     /// Configures the player's existing SpringJoint, which must already be on the player; nothing
-    /// is added here. The parameter hides the field of the same name, and every caller passes that
-    /// field in.
+    /// is added here. Every caller passes NewSpringForce in.
     /// </summary>
-    private SpringJoint SetupJoint(float NewSpringForce)
+    private SpringJoint SetupJoint(float springForce)
     {
         SpringJoint SpringJoint = Player.GetComponent<SpringJoint>();
 
-        SpringJoint.spring = NewSpringForce;
+        SpringJoint.spring = springForce;
         // Lets the two joined bodies still collide with each other.
         SpringJoint.enableCollision = true;
         SpringJoint.maxDistance = 0.9f;
